@@ -133,7 +133,7 @@ internal static class Hwid
                 {
                     // SMBIOS UUID: 3 little-endian uint32/uint16s + 8 bytes = .NET
                     // Guid byte layout (offset 8).
-                    var u = new Guid(buf.AsSpan(p + 8, 16));
+                    var u = new Guid(buf.AsSpan(p + 8, 16).ToArray());
                     if (GoodUuid(buf.AsSpan(p + 8, 16))) onr.Add("uuid:" + u.ToString());
                 }
                 if (GoodSerial(Str(7))) onr.Add("sys:" + Str(7));

@@ -90,8 +90,8 @@ internal sealed class MainForm : Form
         _progress = new SlimProgress();
         _panel = new Card();
 
-        _host = "203.0.113.10";
-        _port = 18680;
+        _host = ServerInfo.Host;
+        _port = ServerInfo.ApiPort;
         _apiBase = "";
         _afterSelfUpdate = afterSelfUpdate;
 
@@ -740,7 +740,7 @@ internal sealed class MainForm : Form
                 var ip = await GameLauncher.ResolveIPv4Async(_host);
                 var launcher = new GameLauncher
                 {
-                    CompatLayer = "RunAsInvoker FaultTolerantHeap",
+                    CompatLayer = ServerInfo.CompatLayer,
                     Verbose = false,
                     CashUrl = _settings.CashPageUrl(_host, _port, null, _id.Text),
                     Screen = _settings.Screen,
@@ -882,7 +882,7 @@ internal sealed class MainForm : Form
                 if (token != null) _windowTokens[gameHwnd] = token;
             }
             // The request is acknowledged with 1 whether or not a code will follow.
-            m.Result = 1;
+            m.Result = (IntPtr)1;
             if (token != null)
                 BeginInvoke(() =>
                 {

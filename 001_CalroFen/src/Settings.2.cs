@@ -11,7 +11,7 @@ enum ScreenMode
     /// <summary>
     /// Explicit numbers keep each mode's value fixed if members are reordered.
     /// </summary>
-    Window = 0,
+    Windowed = 0,
     Borderless = 1,
     Fullscreen = 2
 }

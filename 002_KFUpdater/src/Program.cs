@@ -70,7 +70,7 @@ internal static class Program
 
         if (from.Length == 0 || to.Length == 0 || !Directory.Exists(from) || !Directory.Exists(to))
         {
-            MessageBoxW(nint.Zero, "OriginLauncher 가 실행하는 업데이트 도구입니다.\n" +
+            MessageBoxW(IntPtr.Zero, "OriginLauncher 가 실행하는 업데이트 도구입니다.\n" +
                                    "런처(OriginLauncher.exe)를 실행해 주세요.",
                 "케로로 파이터 업데이트", 0x40);
             return 2;
@@ -104,7 +104,7 @@ internal static class Program
             // The trailing separator keeps a sibling folder that shares the prefix from matching,
             // so only files strictly inside the install folder are written; anything resolving
             // elsewhere is logged and skipped.
-            if (!target.StartsWith(dst.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!target.StartsWith(dst.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 Log("skip " + rel);
                 continue;
@@ -143,7 +143,7 @@ internal static class Program
                 Log("staging not removed: " + e.Message);
             }
         else
-            MessageBoxW(nint.Zero, "런처 파일을 바꾸지 못했습니다:\n" + string.Join("\n", locked) +
+            MessageBoxW(IntPtr.Zero, "런처 파일을 바꾸지 못했습니다:\n" + string.Join("\n", locked) +
                                    "\n\n다른 프로그램이 파일을 쓰고 있지 않은지 확인한 뒤 런처를 다시 실행해 주세요.",
                 "케로로 파이터 업데이트", 0x30);
 
@@ -159,7 +159,7 @@ internal static class Program
         catch (Exception e)
         {
             Log("restart failed: " + e.Message);
-            MessageBoxW(nint.Zero, "런처를 다시 시작하지 못했습니다.\n" + exe + "\n" + e.Message, "케로로 파이터 업데이트",
+            MessageBoxW(IntPtr.Zero, "런처를 다시 시작하지 못했습니다.\n" + exe + "\n" + e.Message, "케로로 파이터 업데이트",
                 0x10);
             return 1;
         }
