@@ -1,0 +1,122 @@
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+
+namespace CalroFen.Tests;
+
+/// <summary>ApiClient and Settings' server calls against the stand-in game server.</summary>
+public class ApiTests : IClassFixture<StubServer>
+{
+    private readonly StubServer _stub;
+    public ApiTests(StubServer stub) => _stub = stub;
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task ServerConfigGivesUpdateUrlAndKeepsOnlyHttpsSiteAndApi()
+    {
+        var s = new Settings();
+        Assert.True(await s.LoadServerConfigAsync("127.0.0.1", _stub.Port));
+        Assert.Equal(_stub.Url + "update/", s.UpdateUrl);
+        Assert.Equal("", s.SiteUrl + s.ApiUrl);
+
+        // 대역은 빈 주소만 내리므로, http 사이트와 경로 붙은 https API 를 주는 서버는 한 번만 답하는 리스너로
+        var port = FreePort();
+        using var l = new HttpListener();
+        l.Prefixes.Add($"http://127.0.0.1:{port}/");
+        l.Start();
+        _ = Task.Run(() =>
+        {
+            var c = l.GetContext();
+            var b = Encoding.UTF8.GetBytes("{\"ok\":true,\"updateUrl\":\" http://u/up/ \",\"siteUrl\":\"http://site.test\",\"apiUrl\":\"https://api.test:8443/v1?x=1\"}");
+            c.Response.OutputStream.Write(b, 0, b.Length);
+            c.Response.Close();
+        });
+        Assert.True(await s.LoadServerConfigAsync("127.0.0.1", port));
+        Assert.Equal(("http://u/up/", "", "https://api.test:8443"), (s.UpdateUrl, s.SiteUrl, s.ApiUrl));
+    }
+
+    [Fact]
+    public async Task RegisterLoginAndCashTicket()
+    {
+        using var api = new ApiClient(_stub.Url.TrimEnd('/'));
+        var id = "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        Assert.True((await api.RegisterAsync(id, "pw", "")).Ok);
+        Assert.Equal("id_taken", (await api.RegisterAsync(id, "other", "")).Error);
+        Assert.Equal("empty_field", (await api.RegisterAsync("", "pw", "")).Error);
+        // 대역이 찍은 줄은 비동기로 읽히므로 잠깐 기다림
+        bool SentHwid() => _stub.Lines.Any(l => l.Contains("/api/register") && l.Contains(Hwid.Value));
+        for (var i = 0; i < 50 && !SentHwid(); i++) await Task.Delay(100);
+        Assert.True(SentHwid(), "X-Hwid");
+
+        // 로그인은 업데이트 서버가 내놓은 버전을 보내야 받아짐 – 런처처럼 매니페스트에서 얻음
+        string version;
+        using (var svc = new UpdateService(_stub.Url + "update/"))
+            version = (await svc.GetManifestAsync(CancellationToken.None)).Version;
+        Assert.Equal("wrong_password", (await api.LoginAsync(id, "bad", version)).Error);
+        Assert.Equal("no_account", (await api.LoginAsync(id + "x", "pw", version)).Error);
+        Assert.Equal("update_required", (await api.LoginAsync(id, "pw", version + ".old")).Error);
+        var login = await api.LoginAsync(id, "pw", version);
+        Assert.True(login.Ok);
+        Assert.NotEqual("", login.Token);
+
+        var t = await api.CashTicketAsync(login.CashSession);
+        Assert.True(t.Ok);
+        Assert.Equal("invalid_session", (await api.CashTicketAsync("unknown")).Error);
+
+        // 티켓이 아이디보다 우선하고, 대역의 충전 페이지는 티켓의 계정을 보여 줌
+        var settings = new Settings();
+        var url = settings.CashPageUrl("127.0.0.1", _stub.Port, t.Ticket, "someone-else");
+        Assert.Equal($"{_stub.Url}cash?ticket={t.Ticket}", url);
+        Assert.Equal($"{_stub.Url}cash?id={id}", settings.CashPageUrl("127.0.0.1", _stub.Port, null, $" {id} "));
+        using var http = new HttpClient();
+        Assert.Contains(id, await http.GetStringAsync(url));
+    }
+
+    [Fact]
+    public async Task RankingsComeInOrder()
+    {
+        using var api = new ApiClient("127.0.0.1", _stub.Port);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+        var r = await api.RankingAsync();
+        Assert.True(r.Ok);
+        Assert.True(r.List.Count > 1);
+        Assert.Equal(r.List.Count, r.Total);
+        Assert.InRange(r.Updated, now - 60, now + 60);
+        Assert.Equal(Enumerable.Range(1, r.List.Count), r.List.Select(x => x.Rank));
+        Assert.All(r.List.Zip(r.List.Skip(1), (a, b) => (a, b)),
+                   p => Assert.True(p.a.Grade > p.b.Grade || p.a.Grade == p.b.Grade && p.a.Exp >= p.b.Exp));
+        Assert.All(r.List, x => Assert.NotEqual("", x.Nick));
+
+        var g = await api.GuildRankingAsync();
+        Assert.True(g.Ok);
+        Assert.True(g.List.Count > 1);
+        Assert.Equal(g.List.Count, g.Total);
+        Assert.Equal(Enumerable.Range(1, g.List.Count), g.List.Select(x => x.Rank));
+        Assert.All(g.List.Zip(g.List.Skip(1), (a, b) => (a, b)), p => Assert.True(p.a.Score >= p.b.Score));
+        Assert.All(g.List, x => Assert.NotEqual("", x.Name));
+    }
+
+    [Fact]
+    public async Task DeadServerThrowsAndUnknownCodesStillGetAMessage()
+    {
+        var port = FreePort();
+        using var api = new ApiClient("127.0.0.1", port);
+        await Assert.ThrowsAsync<HttpRequestException>(() => api.StatusAsync());
+        Assert.False(await new Settings().LoadServerConfigAsync("127.0.0.1", port));
+
+        var unknown = ApiClient.Describe("no_such_code");
+        Assert.NotEqual("", unknown);
+        Assert.NotEqual(unknown, ApiClient.Describe("wrong_password"));
+        Assert.NotEqual("", ApiClient.Describe(null));
+    }
+}
