@@ -3,18 +3,26 @@ using System.Reflection;
 namespace CalroFen.Tests;
 
 /// <summary>
-/// Runs form code on a thread of its own, where WinForms installs its synchronization context so
-/// that the forms' awaits come back to the UI thread as they do in the program.
+/// Runs form code on one UI thread for the whole test run, as in the program: Mono's WinForms
+/// sends the forms' await continuations through the first thread that made a control.
 /// </summary>
 public static class Ui
 {
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+
+    static Ui()
+    {
+        var t = new Thread(() => { foreach (var a in Work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+    }
+
     public static void Run(Action body)
     {
         Exception? error = null;
-        var t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
+        using var done = new ManualResetEventSlim();
+        Work.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+        done.Wait();
         if (error != null) throw new Exception(error.Message, error);
     }
 
