@@ -11,15 +11,6 @@ public class ApiTests : IClassFixture<StubServer>
     private readonly StubServer _stub;
     public ApiTests(StubServer stub) => _stub = stub;
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task ServerConfigGivesUpdateUrlAndKeepsOnlyHttpsSiteAndApi()
     {
@@ -28,18 +19,8 @@ public class ApiTests : IClassFixture<StubServer>
         Assert.Equal(_stub.Url + "update/", s.UpdateUrl);
         Assert.Equal("", s.SiteUrl + s.ApiUrl);
 
-        // 대역은 빈 주소만 내리므로, http 사이트와 경로 붙은 https API 를 주는 서버는 한 번만 답하는 리스너로
-        var port = FreePort();
-        using var l = new HttpListener();
-        l.Prefixes.Add($"http://127.0.0.1:{port}/");
-        l.Start();
-        _ = Task.Run(() =>
-        {
-            var c = l.GetContext();
-            var b = Encoding.UTF8.GetBytes("{\"ok\":true,\"updateUrl\":\" http://u/up/ \",\"siteUrl\":\"http://site.test\",\"apiUrl\":\"https://api.test:8443/v1?x=1\"}");
-            c.Response.OutputStream.Write(b, 0, b.Length);
-            c.Response.Close();
-        });
+        // 대역은 빈 주소만 내리므로, http 사이트와 경로 붙은 https API 를 주는 서버는 같은 답만 하는 리스너로
+        using var l = Temp.Answer("{\"ok\":true,\"updateUrl\":\" http://u/up/ \",\"siteUrl\":\"http://site.test\",\"apiUrl\":\"https://api.test:8443/v1?x=1\"}", out var port);
         Assert.True(await s.LoadServerConfigAsync("127.0.0.1", port));
         Assert.Equal(("http://u/up/", "", "https://api.test:8443"), (s.UpdateUrl, s.SiteUrl, s.ApiUrl));
     }
@@ -109,7 +90,7 @@ public class ApiTests : IClassFixture<StubServer>
     [Fact]
     public async Task DeadServerThrowsAndUnknownCodesStillGetAMessage()
     {
-        var port = FreePort();
+        var port = Temp.FreePort();
         using var api = new ApiClient("127.0.0.1", port);
         await Assert.ThrowsAsync<HttpRequestException>(() => api.StatusAsync());
         Assert.False(await new Settings().LoadServerConfigAsync("127.0.0.1", port));

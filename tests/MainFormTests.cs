@@ -89,6 +89,20 @@ public class MainFormTests : IClassFixture<StubServer>
     }
 
     [Fact]
+    public void UnreachableUpdateServerIsReportedAndGameStartStaysUsable()
+    {
+        // 게임 서버는 답하지만 그 설정이 가리키는 업데이트 서버는 없음
+        using var l = Temp.Answer($"{{\"ok\":true,\"updateUrl\":\"http://127.0.0.1:{Temp.FreePort()}/\"}}", out var port);
+        Ui.Run(() =>
+        {
+            using var f = new MainForm($"127.0.0.1:{port}");
+            f.Show();
+            Ui.Until(() => Status(f).Text.StartsWith("업데이트 서버에 연결할 수 없습니다"));
+            Assert.True(Get<GlowButton>(f, b => b.Text == "게임 시작").Enabled);
+        });
+    }
+
+    [Fact]
     public void RankingTabFromTheCommandLineIsReusedForThirtySeconds() => Ui.Run(() =>
     {
         Program.StartTab = 1;
