@@ -134,7 +134,7 @@ internal sealed class RankingForm : Form
     private static string At(long unix) =>
         unix <= 0 ? "" : $" · {DateTimeOffset.FromUnixTimeSeconds(unix).ToLocalTime():HH:mm} 기준";
 
-    private static GlowButton Button(string text, int x, int y, int w, bool primary = false) => new()
+    internal static GlowButton Button(string text, int x, int y, int w, bool primary = false) => new()
     {
         Text = text,
         Bounds = new(x, y, w, 34),

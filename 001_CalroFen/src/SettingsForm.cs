@@ -32,7 +32,7 @@ internal sealed class SettingsForm : Form
         // A typed or chosen folder shows right away what the launcher would find with it.
         _dir.TextChanged += (_, _) => ShowFound();
         ShowFound();
-        var browse = Button("찾아보기…", 332, 42, 104);
+        var browse = RankingForm.Button("찾아보기…", 332, 42, 104);
         browse.Click += (_, _) =>
         {
             using var dlg = new FolderBrowserDialog { Description = "KeroroFighter.exe 가 있는 게임 폴더를 고르세요", SelectedPath = _dir.Text };
@@ -47,11 +47,11 @@ internal sealed class SettingsForm : Form
         _modes[(int)s.Screen].Checked = true;
 
         var line = new Panel { Bounds = new(24, 184, 412, 1), BackColor = Theme.CardLine };
-        var repair = Button("복구", 24, 200, 96);
+        var repair = RankingForm.Button("복구", 24, 200, 96);
         repair.Click += (_, _) => { RepairRequested = true; Apply(); };
-        var cancel = Button("취소", 248, 200, 92);
+        var cancel = RankingForm.Button("취소", 248, 200, 92);
         cancel.Click += (_, _) => DialogResult = DialogResult.Cancel;
-        var ok = Button("확인", 344, 200, 92, primary: true);
+        var ok = RankingForm.Button("확인", 344, 200, 92, primary: true);
         ok.Click += (_, _) => Apply();
 
         Controls.AddRange(new Control[] { Head("게임 폴더", 22), _dir, browse, _found, Head("화면 모드", 114) });
@@ -75,15 +75,4 @@ internal sealed class SettingsForm : Form
 
     private static Label Head(string t, int y) =>
         new() { Text = t, AutoSize = true, Location = new(22, y), ForeColor = Theme.Muted, Font = Theme.F(9f, FontStyle.Bold) };
-
-    private static GlowButton Button(string text, int x, int y, int w, bool primary = false) => new()
-    {
-        Text = text,
-        Bounds = new(x, y, w, 34),
-        Font = Theme.F(9.5f, FontStyle.Bold),
-        Radius = 6,
-        ColorTop = primary ? Theme.Accent : Theme.Ghost,
-        ColorBottom = primary ? Theme.AccentDark : Theme.Field,
-        Outline = !primary
-    };
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace GameServer;
 
@@ -134,14 +135,13 @@ internal static class Program
     /// <summary>ranking.json 을 요청마다 읽어 정렬: 캐릭터는 계급, 같으면 경험치 순; 길드는 점수 순.</summary>
     private static object Ranking(bool guilds)
     {
-        var d = JsonSerializer.Deserialize<RankingFile>(File.ReadAllText(Path.Combine(_dataDir, "ranking.json")), Json)!;
-        // 자리 = 순위. object 로 두면 실제 행 형식대로 직렬화됨
-        object list = guilds
-            ? d.Guilds.OrderByDescending(g => g.Score).Select((g, i) => { g.Rank = i + 1; return g; }).ToList()
-            : d.Characters.OrderByDescending(c => c.Grade).ThenByDescending(c => c.Exp)
-                .Select((c, i) => { c.Rank = i + 1; return c; }).ToList();
-        var total = guilds ? d.Guilds.Count : d.Characters.Count;
-        return new { ok = true, list, total, updated = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+        var rows = JsonNode.Parse(File.ReadAllText(Path.Combine(_dataDir, "ranking.json")))![guilds ? "guilds" : "characters"]!.AsArray();
+        var sorted = guilds
+            ? rows.OrderByDescending(g => (long)g!["score"]!)
+            : rows.OrderByDescending(c => (int)c!["grade"]!).ThenByDescending(c => (long)c!["exp"]!);
+        // 자리 = 순위
+        var list = new JsonArray(sorted.Select((n, i) => { var o = n!.DeepClone(); o["rank"] = i + 1; return o; }).ToArray());
+        return new { ok = true, list, total = rows.Count, updated = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
     }
 
     private static string CashPage(HttpListenerRequest req)
@@ -171,30 +171,4 @@ internal sealed class Req
     public string Pw { get; set; } = "";
     public string PatchVersion { get; set; } = "";
     public string CashSession { get; set; } = "";
-}
-
-internal sealed class RankingFile
-{
-    public List<CharRow> Characters { get; set; } = new();
-    public List<GuildRow> Guilds { get; set; } = new();
-}
-
-internal sealed class CharRow
-{
-    public int Rank { get; set; }
-    public string Nick { get; set; } = "";
-    public string Guild { get; set; } = "";
-    public int Grade { get; set; }
-    public long Exp { get; set; }
-}
-
-internal sealed class GuildRow
-{
-    public int Rank { get; set; }
-    public string Name { get; set; } = "";
-    public string Master { get; set; } = "";
-    public int Members { get; set; }
-    public int Win { get; set; }
-    public int Lose { get; set; }
-    public long Score { get; set; }
 }
