@@ -33,6 +33,11 @@ public class MainFormTests : IClassFixture<StubServer>
         new Settings { GameDir = game }.Save();
         var id = Account();
         var before = _stub.Lines.Count;
+        // 페이지와 폴더는 xdg-open 으로 열림: 받은 주소를 적어 두는 대역
+        var bin = Temp.Dir();
+        Temp.Script(bin, "xdg-open", "echo \"$1\" >> \"$(dirname \"$0\")/opened.txt\"");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        string[] Opened() => File.Exists(Path.Combine(bin, "opened.txt")) ? File.ReadAllLines(Path.Combine(bin, "opened.txt")) : new string[0];
         Ui.Run(() =>
         {
             using var f = new MainForm($"127.0.0.1:{_stub.Port}");
@@ -51,9 +56,17 @@ public class MainFormTests : IClassFixture<StubServer>
             Ui.Click(login);
             Ui.Until(() => login.Text == "로그아웃");
             Assert.False(fields[0].Enabled);
+            // 로그인 중이면 캐시 충전은 티켓으로, 로그아웃 뒤에는 아이디로 충전 페이지를 엶
+            var cash = Get<GlowButton>(f, b => b.Text == "캐시 충전");
+            Ui.Click(cash);
+            Ui.Until(() => Opened().Any(u => u.StartsWith(_stub.Url + "cash?ticket=")));
             Ui.Click(login);
             Assert.True(fields[0].Enabled);
             Assert.Equal("", fields[1].Text);
+            Ui.Click(cash);
+            Ui.Click(Get<GlowButton>(f, b => b.Text == "게임 폴더"));
+            Ui.Until(() => Opened().Length == 3);
+            Assert.Equal(new[] { $"{_stub.Url}cash?id={id}", game }, Opened().Skip(1));
             f.Close();
 
             Assert.Equal(id, Settings.Load().LastId);

@@ -17,14 +17,6 @@ public class UpdaterTests
         return (p.ExitCode, err);
     }
 
-    private static void Launcher(string dir)
-    {
-        // 재시작되는 "런처": 받은 인자를 남기는 스크립트
-        var run = Path.Combine(dir, "run.sh");
-        File.WriteAllText(run, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
-        Process.Start("chmod", $"+x \"{run}\"")!.WaitForExit();
-    }
-
     [Fact]
     public void AppliesStagedTreeAfterLauncherExitsAndRestartsIt()
     {
@@ -32,7 +24,8 @@ public class UpdaterTests
         Directory.CreateDirectory(Path.Combine(from, "sub"));
         File.WriteAllText(Path.Combine(from, "sub", "a.dll"), "new");
         File.WriteAllText(Path.Combine(to, "b.txt"), "kept");
-        Launcher(to);
+        // 재시작되는 "런처": 받은 인자를 남기는 스크립트
+        Temp.Script(to, "run.sh", "echo \"$@\" > \"$(dirname \"$0\")/args.txt\"");
         // Mono can't wait for a process that isn't its child, so the --pid wait is Windows' alone.
         var (code, _) = Run("--from", from, "--to", to, "--run", "run.sh",
                             "--arg", "--server=127.0.0.1:1", "--arg", "--updated");

@@ -381,7 +381,12 @@ internal sealed class MainForm : Form
     {
         if (string.IsNullOrWhiteSpace(url)) return;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch { /* 실행할 프로그램 연결이 없으면 무시 */ }
+        catch
+        {
+            // Mono's shell-execute finds xdg-open but never runs it, so it is called by name.
+            try { Process.Start("xdg-open", $"\"{url}\""); }
+            catch { /* 실행할 프로그램 연결이 없으면 무시 */ }
+        }
     }
 
     private async Task RunUpdateAsync(bool fullCheck)
