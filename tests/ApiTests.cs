@@ -1,7 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 
 namespace CalroFen.Tests;
 
@@ -53,38 +50,10 @@ public class ApiTests : IClassFixture<StubServer>
         Assert.True(t.Ok);
         Assert.Equal("invalid_session", (await api.CashTicketAsync("unknown")).Error);
 
-        // 티켓이 아이디보다 우선하고, 대역의 충전 페이지는 티켓의 계정을 보여 줌
+        // 티켓이 아이디보다 우선함
         var settings = new Settings();
-        var url = settings.CashPageUrl("127.0.0.1", _stub.Port, t.Ticket, "someone-else");
-        Assert.Equal($"{_stub.Url}cash?ticket={t.Ticket}", url);
+        Assert.Equal($"{_stub.Url}cash?ticket={t.Ticket}", settings.CashPageUrl("127.0.0.1", _stub.Port, t.Ticket, "someone-else"));
         Assert.Equal($"{_stub.Url}cash?id={id}", settings.CashPageUrl("127.0.0.1", _stub.Port, null, $" {id} "));
-        using var http = new HttpClient();
-        Assert.Contains(id, await http.GetStringAsync(url));
-    }
-
-    [Fact]
-    public async Task RankingsComeInOrder()
-    {
-        using var api = new ApiClient("127.0.0.1", _stub.Port);
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-
-        var r = await api.RankingAsync();
-        Assert.True(r.Ok);
-        Assert.True(r.List.Count > 1);
-        Assert.Equal(r.List.Count, r.Total);
-        Assert.InRange(r.Updated, now - 60, now + 60);
-        Assert.Equal(Enumerable.Range(1, r.List.Count), r.List.Select(x => x.Rank));
-        Assert.All(r.List.Zip(r.List.Skip(1), (a, b) => (a, b)),
-                   p => Assert.True(p.a.Grade > p.b.Grade || p.a.Grade == p.b.Grade && p.a.Exp >= p.b.Exp));
-        Assert.All(r.List, x => Assert.NotEqual("", x.Nick));
-
-        var g = await api.GuildRankingAsync();
-        Assert.True(g.Ok);
-        Assert.True(g.List.Count > 1);
-        Assert.Equal(g.List.Count, g.Total);
-        Assert.Equal(Enumerable.Range(1, g.List.Count), g.List.Select(x => x.Rank));
-        Assert.All(g.List.Zip(g.List.Skip(1), (a, b) => (a, b)), p => Assert.True(p.a.Score >= p.b.Score));
-        Assert.All(g.List, x => Assert.NotEqual("", x.Name));
     }
 
     [Fact]

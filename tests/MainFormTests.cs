@@ -130,6 +130,8 @@ public class MainFormTests : IClassFixture<StubServer>
             Ui.Click(Ui.Find(f, "길드 랭킹"));
             Ui.Until(() => Field(f, "_guildRanking") != null);
             Assert.Equal(1, Loads());
+            Assert.NotEqual("", ((ApiClient.Ranking)Field(f, "_ranking")!).List[0].Nick);
+            Assert.NotEqual("", ((ApiClient.GuildRanking)Field(f, "_guildRanking")!).List[0].Name);
         }
         finally { Program.StartTab = 0; }
     });
