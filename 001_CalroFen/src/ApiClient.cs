@@ -95,19 +95,16 @@ internal sealed class ApiClient : IDisposable
         public string Ticket { get; set; } = "";
     }
 
-    public sealed class Ranking : Result
+    // 두 랭킹은 행 형식만 다름
+    public class Page<T> : Result
     {
-        public List<RankRow> List { get; set; } = new();
+        public List<T> List { get; set; } = new();
         public int Total { get; set; }
         public long Updated { get; set; }   // unix 초
     }
 
-    public sealed class GuildRanking : Result
-    {
-        public List<GuildRow> List { get; set; } = new();
-        public int Total { get; set; }
-        public long Updated { get; set; }
-    }
+    public sealed class Ranking : Page<RankRow> { }
+    public sealed class GuildRanking : Page<GuildRow> { }
 
     // 순위 닉네임 길드 계급 경험치
     public sealed class RankRow
