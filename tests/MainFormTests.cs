@@ -64,6 +64,8 @@ public class MainFormTests : IClassFixture<StubServer>
             Assert.True(fields[0].Enabled);
             Assert.Equal("", fields[1].Text);
             Ui.Click(cash);
+            // 열기마다 따로 뜨는 xdg-open 이므로, 적는 순서가 섞이지 않게 하나씩 기다림
+            Ui.Until(() => Opened().Length == 2);
             Ui.Click(Get<GlowButton>(f, b => b.Text == "게임 폴더"));
             Ui.Until(() => Opened().Length == 3);
             Assert.Equal(new[] { $"{_stub.Url}cash?id={id}", game }, Opened().Skip(1));
