@@ -18,12 +18,8 @@ public sealed class GameTests
         using var p = await launcher.StartAsync(GameLauncher.FindClientExe(dir)!, (IntPtr)4660, "127.0.0.1", CancellationToken.None);
         try
         {
-            // Linux shows what the child got in /proc; under Mono its command line is "mono …KeroroFighter.exe -ip=…".
-            var args = new string[0];
-            for (var i = 0; i < 100 && !args.Any(a => a.EndsWith("KeroroFighter.exe")); i++, Thread.Sleep(50))
-                args = File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0');
             Assert.Equal(new[] { "-ip=127.0.0.1", "-hwnd=4660", "-screen=1", "-cash=http://127.0.0.1:1/cash?id=kero" },
-                         args.SkipWhile(a => !a.EndsWith("KeroroFighter.exe")).Skip(1).Where(a => a.Length > 0));
+                         Temp.ClientArgs(p.Id));
             Assert.Contains("__COMPAT_LAYER=RunAsInvoker", File.ReadAllText($"/proc/{p.Id}/environ").Split('\0'));
             using var cwd = Process.Start(new ProcessStartInfo("readlink", $"/proc/{p.Id}/cwd") { UseShellExecute = false, RedirectStandardOutput = true })!;
             Assert.Equal(dir, cwd.StandardOutput.ReadToEnd().Trim());

@@ -91,10 +91,8 @@ public class MainFormTests : IClassFixture<StubServer>
             var start = Get<GlowButton>(f, b => b.Text == "게임 시작");
             Ui.Until(() => start.Text == "게임 실행 중");
             var game1 = (Process)Field(f, "_game")!;
-            var args = new string[0];
-            Ui.Until(() => (args = File.ReadAllText($"/proc/{game1.Id}/cmdline").Split('\0')).Any(a => a.EndsWith("KeroroFighter.exe")));
             Assert.Equal(new[] { "-ip=127.0.0.1", $"-hwnd={f.Handle.ToInt64()}", "-screen=2", $"-cash={_stub.Url}cash?id={id}" },
-                         args.SkipWhile(a => !a.EndsWith("KeroroFighter.exe")).Skip(1).Where(a => a.Length > 0));
+                         Temp.ClientArgs(game1.Id));
 
             game1.Kill();
             Ui.Until(() => Status(f).Text == "게임이 종료되었습니다.");
