@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace CalroFen;
 
 /// <summary>
@@ -14,12 +12,4 @@ enum ScreenMode
     Windowed = 0,
     Borderless = 1,
     Fullscreen = 2
-}
-
-/// <summary>서버 정보</summary>
-static class ServerInfo
-{
-    public const string Host = "203.0.113.10";
-    public const int ApiPort = 18680;
-    public const string CompatLayer = "RunAsInvoker FaultTolerantHeap";
 }
