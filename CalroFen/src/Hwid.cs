@@ -82,13 +82,13 @@ internal static class Hwid
     /// (native call), so the caller catches.</summary>
     private static List<string> Smbios()
     {
-        var onr = new List<string>();
+        var found = new List<string>();
         // needed=0 asks for the size.
         var needed = GetSystemFirmwareTable(0x52534D42u, 0, null, 0);
-        if (needed == 0) return onr;
+        if (needed == 0) return found;
         var buf = new byte[needed];
         if (GetSystemFirmwareTable(0x52534D42u, 0, buf, needed) == 0
-            || buf.Length < 8) return onr;
+            || buf.Length < 8) return found;
         // Table length (above the 8-byte header).
         var n = (int)BitConverter.ToUInt32(buf, 4);
         var p = 8;
@@ -133,20 +133,19 @@ internal static class Hwid
                 {
                     // SMBIOS UUID: 3 little-endian uint32/uint16s + 8 bytes = .NET
                     // Guid byte layout (offset 8).
-                    var u = new Guid(buf.AsSpan(p + 8, 16).ToArray());
-                    if (GoodUuid(buf.AsSpan(p + 8, 16))) onr.Add("uuid:" + u.ToString());
+                    if (GoodUuid(buf.AsSpan(p + 8, 16))) found.Add("uuid:" + new Guid(buf.AsSpan(p + 8, 16).ToArray()));
                 }
-                if (GoodSerial(Str(7))) onr.Add("sys:" + Str(7));
+                if (GoodSerial(Str(7))) found.Add("sys:" + Str(7));
             }
             else if (ty == 2)
             {
-                if (GoodSerial(Str(7))) onr.Add("board:" + Str(7));
+                if (GoodSerial(Str(7))) found.Add("board:" + Str(7));
             }
             else if (ty == 127) break; // structure-table terminator
 
             p = q;
         }
-        return onr;
+        return found;
     }
 
     /// <summary>All-zero, all-ones, or UUIDs whose bytes after the first are
