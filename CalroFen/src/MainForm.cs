@@ -156,7 +156,7 @@ internal sealed class MainForm : Form
         Shown += async (_, _) =>
         {
             WindowChrome.RoundCorners(this);
-            (_id.Text.Length > 0 ? (Control)_pw.Box : _id.Box).Focus();
+            (_id.Text.Length > 0 ? _pw.Box : _id.Box).Focus();
             // Not awaited. Api() is built before its first await, while _apiBase is still empty,
             // so this first check always goes to the game server's HTTP address.
             RefreshServerAsync();
@@ -210,18 +210,18 @@ internal sealed class MainForm : Form
         var brand = new PaintBox { Bounds = new Rectangle(0, 0, HeroW, 60) };
         brand.Painter = (g, _) =>
         {
-            using var f14 = Theme.F(14f, FontStyle.Bold);
-            TextRenderer.DrawText(g, "케로로 파이터", f14, new Point(24, 17),
+            using var titleFont = Theme.F(14f, FontStyle.Bold);
+            TextRenderer.DrawText(g, "케로로 파이터", titleFont, new Point(24, 17),
                                   Color.White, TextFormatFlags.Left);
             // The badge starts 2 px after the measured title. Its width is the text width plus 6
             // px.
-            int x = 24 + TextRenderer.MeasureText("케로로 파이터", f14).Width + 2;
-            using var f8 = Theme.F(7.5f, FontStyle.Bold);
-            var bw = TextRenderer.MeasureText("ORIGIN", f8).Width + 6;
+            int x = 24 + TextRenderer.MeasureText("케로로 파이터", titleFont).Width + 2;
+            using var badgeFont = Theme.F(7.5f, FontStyle.Bold);
+            var bw = TextRenderer.MeasureText("ORIGIN", badgeFont).Width + 6;
             var badge = new RectangleF(x, 21, bw, 18);
             using (var path = Theme.Round(badge, 3f))
             using (var br = new SolidBrush(Theme.Accent)) g.FillPath(br, path);
-            TextRenderer.DrawText(g, "ORIGIN", f8, Rectangle.Round(badge),
+            TextRenderer.DrawText(g, "ORIGIN", badgeFont, Rectangle.Round(badge),
                                   Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         };
         WindowChrome.MakeDragHandle(this, brand);
@@ -551,7 +551,7 @@ internal sealed class MainForm : Form
 
     private void ShowRanking()
     {
-        using var dlg = new RankingForm(_tab == 2, LoadRankingAsync!, LoadGuildRankingAsync!);
+        using var dlg = new RankingForm(_tab == 2, LoadRankingAsync, LoadGuildRankingAsync);
         dlg.ShowDialog(this);
     }
 
@@ -653,7 +653,7 @@ internal sealed class MainForm : Form
         _serverDot.ForeColor = ok ? Theme.Accent : Theme.Bad;
         // AutoSize changes the width with the text, so the label is right-aligned again, 32 px
         // from the panel edge.
-        _serverDot.Left = PanelW - 32 - _serverDot.Width;
+        _serverDot.Left = PanelW - Pad - _serverDot.Width;
     }
 
     private void SetBusy(bool busy)
@@ -705,7 +705,7 @@ internal sealed class MainForm : Form
         if (_id.Text.Trim().Length == 0 || _pw.Text.Length == 0)
         {
             Notify("아이디와 비밀번호를 입력해 주세요", Theme.Warn);
-            ((Control)(_id.Text.Trim().Length == 0 ? _id.Box : _pw.Box)).Focus();
+            (_id.Text.Trim().Length == 0 ? _id.Box : _pw.Box).Focus();
             return;
         }
         var dir = _settings.ResolveGameDir();
@@ -721,7 +721,6 @@ internal sealed class MainForm : Form
         SetBusy(true);
         try
         {
-            Process game;
             using (var api = Api())
             {
                 var r = await api.LoginAsync(_id.Text.Trim(), _pw.Text, _patchVersion);
@@ -751,9 +750,8 @@ internal sealed class MainForm : Form
                     Screen = _settings.Screen,
                 };
                 launcher.Log += s => Notify(s);
-                game = await launcher.StartAsync(exe, Handle, ip, _cts.Token);
+                _game = await launcher.StartAsync(exe, Handle, ip, _cts.Token);
             }
-            _game = game;
             _game.EnableRaisingEvents = true;
             // Captured so that when an older game process exits, it clears the token only if it is
             // still the current game and not one started after it.
@@ -787,7 +785,7 @@ internal sealed class MainForm : Form
         if (_id.Text.Trim().Length == 0 || _pw.Text.Length == 0)
         {
             Notify("아이디와 비밀번호를 입력해 주세요", Theme.Warn);
-            ((Control)(_id.Text.Trim().Length == 0 ? _id.Box : _pw.Box)).Focus();
+            (_id.Text.Trim().Length == 0 ? _id.Box : _pw.Box).Focus();
             return;
         }
         if (_updating) { Notify("업데이트가 끝난 뒤 로그인해 주세요", Theme.Warn); return; }
