@@ -135,14 +135,14 @@ internal abstract class RowList<T> : Control
 internal sealed class RankingList : RowList<ApiClient.RankRow>
 {
     /// <summary>머리글과 줄이 함께 쓰는 x 위치. exp 는 오른쪽 끝.</summary>
-    public static (int nick, int grp, int rank, int exp) Columns(int width) => (48, 190, width - 206, width - 8);
+    public static (int nick, int guild, int rank, int exp) Columns(int width) => (48, 190, width - 206, width - 8);
 
     protected override void DrawRow(Graphics g, ApiClient.RankRow r, Rectangle b, Font f)
     {
         var c = Columns(Width);
         Cell(g, r.Rank.ToString(), f, 0, 42, b, r.Rank <= 3 ? Theme.Accent : Theme.Muted, TextFormatFlags.HorizontalCenter);
-        Cell(g, r.Nick, f, c.nick, c.grp - 8, b, Theme.Text);
-        Cell(g, r.Guild, f, c.grp, c.rank - 8, b, Theme.Muted);
+        Cell(g, r.Nick, f, c.nick, c.guild - 8, b, Theme.Text);
+        Cell(g, r.Guild, f, c.guild, c.rank - 8, b, Theme.Muted);
         Cell(g, r.Grade.ToString(), f, c.rank, c.rank + 96, b, Theme.Text);
         Cell(g, r.Exp.ToString("N0"), f, c.rank + 96, c.exp, b, Theme.Text, TextFormatFlags.Right);
     }
@@ -152,17 +152,17 @@ internal sealed class RankingList : RowList<ApiClient.RankRow>
 internal sealed class GuildRankingList : RowList<ApiClient.GuildRow>
 {
     /// <summary>머리글과 줄이 함께 쓰는 x 위치. score 는 오른쪽 끝.</summary>
-    public static (int nick, int names, int members, int grp, int score) Columns(int width) =>
+    public static (int name, int master, int members, int war, int score) Columns(int width) =>
         (48, 180, width - 222, width - 172, width - 8);
 
     protected override void DrawRow(Graphics g, ApiClient.GuildRow r, Rectangle b, Font f)
     {
         var c = Columns(Width);
         Cell(g, r.Rank.ToString(), f, 0, 42, b, r.Rank <= 3 ? Theme.Accent : Theme.Muted, TextFormatFlags.HorizontalCenter);
-        Cell(g, r.Name, f, c.nick, c.names - 8, b, Theme.Text);
-        Cell(g, r.Master, f, c.names, c.members - 8, b, Theme.Muted);
-        Cell(g, r.Members.ToString(), f, c.members, c.grp - 4, b, Theme.Text, TextFormatFlags.HorizontalCenter);
-        Cell(g, $"{r.Win}승 {r.Lose}패", f, c.grp, c.grp + 86, b, Theme.Muted, TextFormatFlags.HorizontalCenter);
-        Cell(g, r.Score.ToString("N0"), f, c.grp + 86, c.score, b, Theme.Text, TextFormatFlags.Right);
+        Cell(g, r.Name, f, c.name, c.master - 8, b, Theme.Text);
+        Cell(g, r.Master, f, c.master, c.members - 8, b, Theme.Muted);
+        Cell(g, r.Members.ToString(), f, c.members, c.war - 4, b, Theme.Text, TextFormatFlags.HorizontalCenter);
+        Cell(g, $"{r.Win}승 {r.Lose}패", f, c.war, c.war + 86, b, Theme.Muted, TextFormatFlags.HorizontalCenter);
+        Cell(g, r.Score.ToString("N0"), f, c.war + 86, c.score, b, Theme.Text, TextFormatFlags.Right);
     }
 }

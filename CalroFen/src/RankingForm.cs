@@ -56,17 +56,17 @@ internal sealed class RankingForm : Form
         _charHead.Controls.AddRange(new Control[]
         {
             Head("순위", 0, 42, ContentAlignment.MiddleCenter), Head("닉네임", cols.nick, 120),
-            Head("길드", cols.grp, 100), Head("계급", cols.rank, 96),
+            Head("길드", cols.guild, 100), Head("계급", cols.rank, 96),
             Head("경험치", cols.rank + 96, cols.exp - cols.rank - 96, ContentAlignment.MiddleRight)
         });
         var gcols = GuildRankingList.Columns(rect.Width);
         _guildHead.Controls.AddRange(new Control[]
         {
-            Head("순위", 0, 42, ContentAlignment.MiddleCenter), Head("길드", gcols.nick, 120),
-            Head("길드장", gcols.names, 100),
-            Head("인원", gcols.members, gcols.grp - gcols.members - 4, ContentAlignment.MiddleCenter),
-            Head("길드전", gcols.grp, 86, ContentAlignment.MiddleCenter),
-            Head("점수", gcols.grp + 86, gcols.score - gcols.grp - 86, ContentAlignment.MiddleRight)
+            Head("순위", 0, 42, ContentAlignment.MiddleCenter), Head("길드", gcols.name, 120),
+            Head("길드장", gcols.master, 100),
+            Head("인원", gcols.members, gcols.war - gcols.members - 4, ContentAlignment.MiddleCenter),
+            Head("길드전", gcols.war, 86, ContentAlignment.MiddleCenter),
+            Head("점수", gcols.war + 86, gcols.score - gcols.war - 86, ContentAlignment.MiddleRight)
         });
         var line = new Panel { Bounds = new(24, 108, rect.Width, 1), BackColor = Theme.CardLine };
 
