@@ -3,7 +3,7 @@ using System.IO;
 namespace CalroFen;
 
 /// <summary>
-/// 업데이트 절차 - 시작 시 1회 실행자(Form1)와 설정 창 "지금 업데이트" 버튼이 함께 사용.
+/// 업데이트 절차 - 시작 시 1회 실행자(MainForm)와 설정 창 "복구" 버튼이 함께 사용.
 /// 흐름: 매니페스트 가져오기 → 런처 자기갱신(구버전이면 받고 즉시 재시작) → 게임 파일 갱신 → 옛 파일 정리.
 /// </summary>
 static class UpdateRunner
@@ -12,7 +12,7 @@ static class UpdateRunner
 
     /// <summary>
     /// alreadyRestarted: 이번 실행이 이미 자기갱신 재시작으로 뛴 두 번째 실행이면 true(무한 재시작 방지).
-    /// restartArgs: 자기갱신 스크립트가 다시 실행할 인자(예: --gameexe=... 으로 실행했는지 기억).
+    /// restartArgs: 자기갱신 스크립트가 다시 실행할 인자(예: --updated).
     /// </summary>
     public static async Task<(Result result, UpdateManifest? manifest)> RunAsync(Settings s, bool fullCheck,
         bool alreadyRestarted, IEnumerable<string> restartArgs, Action<UpdateProgress>? progress, Action<string>? log,
